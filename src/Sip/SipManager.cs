@@ -721,7 +721,7 @@ namespace SoltaDor.Sip
 
                 _rtpSession?.Dispose();
                 _rtpSession = new RtpAudioSession();
-                _rtpSession.Start(_localRtpPort, remote, codec.Value.PayloadType, codec.Value.IsPcmu, _waveIn, _waveProvider, _isMuted);
+                _rtpSession.Start(_localRtpPort, remote, codec.Value.PayloadType, codec.Value.UsePcmu, _waveIn, _waveProvider, _isMuted);
 
                 Console.WriteLine($"[StartRtpMedia] RTP activo -> {remote.Ip}:{remote.Port} PT={codec.Value.PayloadType}");
                 OnCallLog?.Invoke($"Audio RTP activo ({remote.Ip}:{remote.Port})");
