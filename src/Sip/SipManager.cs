@@ -1602,7 +1602,7 @@ namespace SoltaDor.Sip
             {
                 await HandleRegisterResponse(response);
             }
-            else if (MatchesOutboundCallId(callId) &&
+            else if (cseqMethod == SIPMethodsEnum.INVITE && MatchesOutboundCallId(callId) &&
                      (HasActiveOutboundCallSession || _isOutboundCallActive || IsTerminatedOutboundCall(callId)))
             {
                 await HandleInviteResponse(response, remoteEndPoint);
