@@ -2136,16 +2136,17 @@ namespace SoltaDor.Sip
         {
             var requestString = request.ToString();
 
-            foreach (var existingHeader in new[] { "Authorization", "Proxy-Authorization" })
+            // Matched at a line start, so "Authorization:" is not found inside "Proxy-Authorization:".
+            foreach (var existingHeader in new[] { "\r\nAuthorization:", "\r\nProxy-Authorization:" })
             {
-                var existingIndex = requestString.IndexOf(existingHeader + ":", StringComparison.OrdinalIgnoreCase);
+                var existingIndex = requestString.IndexOf(existingHeader, StringComparison.OrdinalIgnoreCase);
                 while (existingIndex >= 0)
                 {
-                    var lineEnd = requestString.IndexOf("\r\n", existingIndex, StringComparison.Ordinal);
+                    var lineEnd = requestString.IndexOf("\r\n", existingIndex + 2, StringComparison.Ordinal);
                     if (lineEnd <= existingIndex)
                         break;
-                    requestString = requestString.Remove(existingIndex, lineEnd - existingIndex + 2);
-                    existingIndex = requestString.IndexOf(existingHeader + ":", StringComparison.OrdinalIgnoreCase);
+                    requestString = requestString.Remove(existingIndex, lineEnd - existingIndex);
+                    existingIndex = requestString.IndexOf(existingHeader, StringComparison.OrdinalIgnoreCase);
                 }
             }
 

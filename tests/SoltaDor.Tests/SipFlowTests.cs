@@ -105,17 +105,22 @@ public class OutgoingCallTests : SipFlowTest
         invite = await Peer.Expect("INVITE");
         Assert.Equal("2 INVITE", invite.Header("CSeq"));
         Assert.StartsWith("Digest username=\"1001\", realm=\"example.org\", nonce=\"n1\"", invite.Header("Proxy-Authorization"));
+        Peer.Reply(invite, "407 Proxy Authentication Required", "Proxy-Authenticate: Digest realm=\"example.org\", nonce=\"n2\", stale=true\r\n");
+
+        invite = await Peer.Expect("INVITE");
+        Assert.Equal("3 INVITE", invite.Header("CSeq"));
+        Assert.Contains("nonce=\"n2\"", invite.Header("Proxy-Authorization"));
         Peer.Reply(invite, "180 Ringing", "RSeq: 7\r\nRequire: 100rel\r\nContact: <sip:541155551234@" + Peer.Address + ">\r\n");
 
         var prack = await Peer.Expect("PRACK");
-        Assert.Equal("7 2 INVITE", prack.Header("RAck"));
+        Assert.Equal("7 3 INVITE", prack.Header("RAck"));
         Peer.Reply(prack, "200 OK");
         await Peer.Sync();
         Assert.True(Manager.IsOutboundDialing);
 
         Peer.Reply(invite, "200 OK", "", Message.Sdp(Peer.Address, 40000));
         var ack = await Peer.Expect("ACK");
-        Assert.Equal("2 ACK", ack.Header("CSeq"));
+        Assert.Equal("3 ACK", ack.Header("CSeq"));
         Assert.EndsWith(";tag=peer", ack.Header("To"));
         await Phone.WaitFor("log:Llamada establecida: 200");
         Assert.True(Manager.IsInCall);
@@ -123,7 +128,7 @@ public class OutgoingCallTests : SipFlowTest
 
         Manager.Hangup();
         var bye = await Peer.Expect("BYE");
-        Assert.Equal((invite.Header("Call-ID"), "3 BYE"), (bye.Header("Call-ID"), bye.Header("CSeq")));
+        Assert.Equal((invite.Header("Call-ID"), "4 BYE"), (bye.Header("Call-ID"), bye.Header("CSeq")));
         Peer.Reply(bye, "200 OK");
         await Phone.WaitFor("call:False");
         Assert.False(Manager.IsInCall);
