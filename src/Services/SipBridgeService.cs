@@ -162,6 +162,13 @@ public sealed class SipBridgeService : IDisposable
             _dispatcher.Invoke(() => HandleStatusMessage(message));
         };
 
+        // Call outcomes such as "Destino ocupado (486)", "Llamada establecida" or "Llamada
+        // finalizada" come as call log lines, which HandleStatusMessage reads as well.
+        _sipManager.OnCallLog += message =>
+        {
+            _dispatcher.Invoke(() => HandleStatusMessage(message));
+        };
+
         _sipManager.OnIncomingCall += info =>
         {
             _dispatcher.Invoke(() =>

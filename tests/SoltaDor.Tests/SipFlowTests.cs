@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -42,7 +43,7 @@ public class RegistrationTests : SipFlowTest
     private const string Challenge = "WWW-Authenticate: Digest realm=\"example.org\", nonce=\"n0nce\", qop=\"auth\", algorithm=MD5\r\n";
 
     [Fact]
-    public async Task RegistersWithDigestAuthAndUnregisters()
+    public async Task RegistersWithDigestAuthRefreshesAndUnregisters()
     {
         var first = await Connect();
         Assert.Equal("REGISTER sip:" + Peer.Address + " SIP/2.0", first.StartLine);
@@ -61,6 +62,14 @@ public class RegistrationTests : SipFlowTest
 
         await Phone.WaitFor("registered:True");
         Assert.True(Manager.IsRegistered);
+
+        // The refresh is due in max(60 s, 80% of 120 s); its timer is run now.
+        var refreshTimer = (Timer)typeof(SoltaDor.Sip.SipManager).GetField("_registrationTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Manager)!;
+        refreshTimer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+        var refresh = await Peer.Expect("REGISTER");
+        Assert.Equal(("120", "3 REGISTER"), (refresh.Header("Expires"), refresh.Header("CSeq")));
+        Peer.Reply(refresh, "200 OK", "Contact: <sip:1001@127.0.0.1>;expires=120\r\n");
+        await Peer.Sync();
 
         Manager.Disconnect();
         var unregister = await Peer.Expect("REGISTER");
