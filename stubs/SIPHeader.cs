@@ -4,23 +4,16 @@ using System.Text;
 
 namespace SIPSorcery.SIP;
 
-public class SIPFromHeader
+/// <summary>
+/// What From and To share: a name-addr whose tag parameter marks the dialogue.
+/// </summary>
+public abstract class SIPTaggedHeader
 {
-    public SIPFromHeader(string? fromName, SIPURI fromURI, string? fromTag)
-        : this(new SIPUserField(fromName, fromURI, null))
-    {
-        FromTag = fromTag;
-    }
-
-    internal SIPFromHeader(SIPUserField field) => Field = field;
+    protected SIPTaggedHeader(SIPUserField field) => Field = field;
 
     internal SIPUserField Field { get; }
 
-    public string? FromName => Field.Name;
-
-    public SIPURI FromURI => Field.URI;
-
-    public string? FromTag
+    protected string? Tag
     {
         get => Field.Parameters.Get("tag");
         set => Field.Parameters.Set("tag", value);
@@ -29,7 +22,26 @@ public class SIPFromHeader
     public override string ToString() => Field.ToString();
 }
 
-public class SIPToHeader
+public class SIPFromHeader : SIPTaggedHeader
+{
+    public SIPFromHeader(string? fromName, SIPURI fromURI, string? fromTag)
+        : this(new SIPUserField(fromName, fromURI, null))
+    {
+        FromTag = fromTag;
+    }
+
+    internal SIPFromHeader(SIPUserField field) : base(field)
+    {
+    }
+
+    public string? FromName => Field.Name;
+
+    public SIPURI FromURI => Field.URI;
+
+    public string? FromTag { get => Tag; set => Tag = value; }
+}
+
+public class SIPToHeader : SIPTaggedHeader
 {
     public SIPToHeader(string? toName, SIPURI toURI, string? toTag)
         : this(new SIPUserField(toName, toURI, null))
@@ -37,21 +49,15 @@ public class SIPToHeader
         ToTag = toTag;
     }
 
-    internal SIPToHeader(SIPUserField field) => Field = field;
-
-    internal SIPUserField Field { get; }
+    internal SIPToHeader(SIPUserField field) : base(field)
+    {
+    }
 
     public string? ToName => Field.Name;
 
     public SIPURI ToURI => Field.URI;
 
-    public string? ToTag
-    {
-        get => Field.Parameters.Get("tag");
-        set => Field.Parameters.Set("tag", value);
-    }
-
-    public override string ToString() => Field.ToString();
+    public string? ToTag { get => Tag; set => Tag = value; }
 }
 
 public class SIPContactHeader
