@@ -209,6 +209,11 @@ public sealed class RtpAudioSession : IDisposable
 
                 if (!_remoteLatched)
                 {
+                    if (!source.Address.Equals(_remoteEndpoint?.Address))
+                    {
+                        continue;
+                    }
+
                     _remoteEndpoint = source;
                     _remoteLatched = true;
                 }

@@ -161,7 +161,7 @@ namespace SoltaDor.Sip
 
                 _ = Task.Run(async () => await ListenForIncomingSipMessages());
 
-                var proxyHost = SoltaDor.Services.SipConfigParser.NormalizeSipHost(_proxy ?? _domain);
+                var proxyHost = SoltaDor.Services.SipConfigParser.NormalizeSipHost(!string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain);
                 Console.WriteLine($"[Connect] Creando URI de registro. AOR: '{_username}@{_domain}', registrar: '{proxyHost}'");
                 _registerURI = new SIPURI(null, proxyHost, null, SIPSchemesEnum.sip);
                 Console.WriteLine($"[Connect] URI de registro creado: {_registerURI}");
@@ -506,7 +506,7 @@ namespace SoltaDor.Sip
                 var errorMsg = $"No está registrado en el servidor SIP. Registrado: {_isRegistered}, UserAgent: {(_userAgent != null ? "OK" : "NULL")}";
                 Console.WriteLine($"[MakeCall] ERROR: {errorMsg}");
                 OnStatusMessage?.Invoke(errorMsg);
-                throw new InvalidOperationException(errorMsg);
+                return;
             }
 
             try
@@ -836,7 +836,7 @@ namespace SoltaDor.Sip
 
                     InitializeAudio();
 
-                    var localIp = GetLocalIPAddress();
+                    var localIp = GetContactIPAddress(GetLocalSipEndPoint().Address);
                     _localRtpPort = RtpAudioSession.FindAvailablePort(_localRtpPort);
                     var sdpAnswer = BuildSdpAnswer(localIp, _localRtpPort);
 
@@ -931,7 +931,8 @@ namespace SoltaDor.Sip
 
         public void Disconnect()
         {
-            Hangup();
+            // CANCEL/BYE goes out before the call state is cleared and the socket is closed.
+            _ = HangupAsync();
 
             _registrationTimer?.Dispose();
             _registrationTimer = null;
@@ -977,7 +978,7 @@ namespace SoltaDor.Sip
 
         private IPEndPoint GetProxyEndPoint()
         {
-            var proxyHost = SoltaDor.Services.SipConfigParser.NormalizeSipHost(_proxy ?? _domain);
+            var proxyHost = SoltaDor.Services.SipConfigParser.NormalizeSipHost(!string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain);
 
             if (string.IsNullOrWhiteSpace(proxyHost))
                 throw new InvalidOperationException("No hay servidor SIP configurado.");
@@ -1186,7 +1187,7 @@ namespace SoltaDor.Sip
         private async Task HandleIncomingInvite(SIPRequest request, IPEndPoint remoteEndPoint)
         {
             var callId = request.Header.CallId;
-            var hasOutboundCallInProgress = !string.IsNullOrEmpty(_activeInviteCallId) && !_inviteFinalResponseReceived;
+            var hasOutboundCallInProgress = !string.IsNullOrEmpty(_activeInviteCallId) && (!_inviteFinalResponseReceived || _isOutboundCallActive);
 
             lock (_incomingCallLock)
             {
@@ -1271,6 +1272,8 @@ namespace SoltaDor.Sip
         {
             var responseBye = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
             await SendRawSipMessage(responseBye.ToString(), remoteEndPoint);
+            if (_incomingInviteRequest?.Header.CallId != request.Header.CallId)
+                return;
 
             ClearIncomingCallState();
             StopAudio();
@@ -1299,6 +1302,8 @@ namespace SoltaDor.Sip
                     terminated.Header.To.ToTag = _incomingToTag;
                 await SendRawSipMessage(terminated.ToString(), remoteEndPoint);
             }
+            else
+                return;
 
             ClearIncomingCallState();
             OnCallLog?.Invoke("Llamada entrante cancelada");
@@ -1309,15 +1314,16 @@ namespace SoltaDor.Sip
 
         private string BuildSdpAnswer(string localIp, int rtpPort)
         {
+            var codecs = new[] { (Name: "PCMU", PayloadType: 0), (Name: "PCMA", PayloadType: 8) }
+                .Where(c => _enabledCodecs.Contains(c.Name, StringComparer.OrdinalIgnoreCase)).ToList();
             return
                 $"v=0\r\n" +
                 $"o=- 0 0 IN IP4 {localIp}\r\n" +
                 $"s=Softphone Call\r\n" +
                 $"c=IN IP4 {localIp}\r\n" +
                 $"t=0 0\r\n" +
-                $"m=audio {rtpPort} RTP/AVP 0 8\r\n" +
-                $"a=rtpmap:0 PCMU/8000\r\n" +
-                $"a=rtpmap:8 PCMA/8000\r\n";
+                $"m=audio {rtpPort} RTP/AVP {string.Join(" ", codecs.Select(c => c.PayloadType))}\r\n" +
+                string.Concat(codecs.Select(c => $"a=rtpmap:{c.PayloadType} {c.Name}/8000\r\n"));
         }
 
         private async Task SendIncomingBye()
@@ -1557,7 +1563,7 @@ namespace SoltaDor.Sip
                 _lastInviteRequest.Header.From);
 
             bye.Header.CallId = _lastInviteRequest.Header.CallId;
-            bye.Header.CSeq = _lastInviteRequest.Header.CSeq + 1;
+            bye.Header.CSeq = _lastInviteRequest.Header.CSeq + _outboundPrackCSeq + 1;
             bye.Header.CSeqMethod = SIPMethodsEnum.BYE;
             bye.Header.MaxForwards = 70;
             bye.Header.UserAgent = "Softphone/1.0";
@@ -1819,7 +1825,11 @@ namespace SoltaDor.Sip
             }
 
             if (_inviteFinalResponseReceived)
+            {
+                if (statusCode >= 200 && statusCode < 300)
+                    await SendInviteAck(response);
                 return;
+            }
 
             _inviteFinalResponseReceived = true;
             CaptureOutboundToTag(response);

@@ -26,10 +26,10 @@ public class CallAudioTests
     }
 
     [Fact]
-    public async Task DecodesPcmuAndPcmaFromTheFirstSourceOnly()
+    public async Task DecodesPcmuAndPcmaFromTheFirstSourceAtTheSdpAddressOnly()
     {
         using var farEnd = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        using var stranger = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var stranger = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
         var farPort = ((IPEndPoint)farEnd.Client.LocalEndPoint!).Port;
         var localPort = RtpAudioSession.FindAvailablePort(42000);
         var provider = new BufferedWaveProvider(new WaveFormat(8000, 16, 1)) { ReadFully = false };
@@ -38,6 +38,9 @@ public class CallAudioTests
         session.Start(localPort, SdpMediaInfo.Parse(Message.Sdp("127.0.0.1", farPort))!, 0, true, new WaveInEvent(), provider, muted: true);
         var local = new IPEndPoint(IPAddress.Loopback, localPort);
 
+        // Only a sender at the address that the SDP names is latched onto.
+        stranger.Send(Rtp(0, 0x10), local);
+        await Task.Delay(100);
         farEnd.Send(Rtp(0, 0x00, 0xFF, 0x80), local);
         Assert.Equal(new[] { MuLawDecoder.MuLawToLinearSample(0x00), MuLawDecoder.MuLawToLinearSample(0xFF), MuLawDecoder.MuLawToLinearSample(0x80) },
             await ReadSamples(provider, 3));

@@ -122,7 +122,7 @@ public class OutgoingCallTests : SipFlowTest
         Peer.Reply(invite, "180 Ringing", "RSeq: 7\r\nRequire: 100rel\r\nContact: <sip:541155551234@" + Peer.Address + ">\r\n");
 
         var prack = await Peer.Expect("PRACK");
-        Assert.Equal("7 3 INVITE", prack.Header("RAck"));
+        Assert.Equal(("7 3 INVITE", "4 PRACK"), (prack.Header("RAck"), prack.Header("CSeq")));
         Peer.Reply(prack, "200 OK");
         await Peer.Sync();
         Assert.True(Manager.IsOutboundDialing);
@@ -137,10 +137,60 @@ public class OutgoingCallTests : SipFlowTest
 
         Manager.Hangup();
         var bye = await Peer.Expect("BYE");
-        Assert.Equal((invite.Header("Call-ID"), "4 BYE"), (bye.Header("Call-ID"), bye.Header("CSeq")));
+        Assert.Equal((invite.Header("Call-ID"), "5 BYE"), (bye.Header("Call-ID"), bye.Header("CSeq")));
         Peer.Reply(bye, "200 OK");
         await Phone.WaitFor("call:False");
         Assert.False(Manager.IsInCall);
+    }
+
+    [Fact]
+    public async Task ConnectedCallAcksARepeated200RefusesAnInviteAndByesOnDisconnect()
+    {
+        var invite = await Dial();
+        Peer.Reply(invite, "200 OK", "", Message.Sdp(Peer.Address, 40008));
+        await Peer.Expect("ACK");
+        Peer.Reply(invite, "200 OK", "", Message.Sdp(Peer.Address, 40008));
+        await Peer.Expect("ACK");
+
+        Peer.Send(Message.Request("INVITE", "sip:1001@127.0.0.1", invite.Header("Call-ID"), 7, Message.Sdp(Peer.Address, 40008),
+            to: invite.Header("From"), from: invite.Header("To") + ";tag=peer"));
+        Assert.Equal("7 INVITE", (await Peer.Expect("SIP/2.0 486")).Header("CSeq"));
+        Assert.False(Manager.HasPendingIncomingCall);
+
+        Manager.Disconnect();
+        Assert.Equal("2 BYE", (await Peer.Expect("")).Header("CSeq"));
+    }
+
+    [Fact]
+    public async Task DialingUnregisteredIsReportedAndThrowsNothing()
+    {
+        // An async void method hands what it throws to the caller's context, as a UI dispatcher would get it.
+        var outer = SynchronizationContext.Current;
+        var context = new CatchingContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        Manager.MakeCall("200");
+        SynchronizationContext.SetSynchronizationContext(outer);
+
+        await Phone.WaitFor("status:No está registrado en el servidor SIP. Registrado: False, UserAgent: NULL");
+        Assert.Null(context.Thrown);
+        Assert.False(Manager.IsCallSessionActive);
+    }
+
+    private sealed class CatchingContext : SynchronizationContext
+    {
+        public Exception? Thrown { get; private set; }
+
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            try
+            {
+                callback(state);
+            }
+            catch (Exception ex)
+            {
+                Thrown = ex;
+            }
+        }
     }
 
     [Fact]
@@ -212,11 +262,12 @@ public class IncomingCallTests : SipFlowTest
         var toTag = await Ring("in-1");
         Assert.True(Manager.HasPendingIncomingCall);
 
+        typeof(SoltaDor.Sip.SipManager).GetField("_publicIp", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Manager, "198.51.100.7");
         Manager.AnswerIncomingCall();
         var ok = await Peer.Expect("SIP/2.0 200");
         Assert.Equal(("1 INVITE", toTag), (ok.Header("CSeq"), Regex.Match(ok.Header("To"), ";tag=(.+)$").Groups[1].Value));
         Assert.Equal("application/sdp", ok.Header("Content-Type"));
-        Assert.Contains("m=audio ", ok.Body);
+        Assert.Contains("c=IN IP4 198.51.100.7\r\n", ok.Body);
         await Phone.WaitFor("call:True");
         Assert.True(Manager.IsInCall);
 
@@ -251,5 +302,25 @@ public class IncomingCallTests : SipFlowTest
         Assert.Equal("1 INVITE", (await Peer.Expect("SIP/2.0 487")).Header("CSeq"));
         await Phone.WaitFor("incoming-cancelled");
         Assert.False(Manager.HasPendingIncomingCall);
+    }
+}
+
+public class SipSettingsTests
+{
+    [Fact]
+    public async Task AnEmptyProxyFallsBackToTheDomainAndOnlyEnabledCodecsAreOffered()
+    {
+        using var peer = new SipPeer();
+        using var manager = new SoltaDor.Sip.SipManager("1001", "secret", "", peer.Address, ["PCMA"]);
+        manager.Connect();
+        peer.Reply(await peer.Expect("REGISTER"), "200 OK", "Contact: <sip:1001@127.0.0.1>;expires=120\r\n");
+        for (var i = 0; i < 100 && !manager.IsRegistered; i++)
+        {
+            await Task.Delay(50);
+        }
+
+        manager.MakeCall("200");
+        var offer = (await peer.Expect("INVITE")).Body;
+        Assert.Matches(@"m=audio \d+ RTP/AVP 8\r\na=rtpmap:8 PCMA/8000\r\n$", offer);
     }
 }
