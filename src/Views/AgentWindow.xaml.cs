@@ -78,7 +78,7 @@ public partial class AgentWindow : Window, ITrayClosable
     private void Core_WebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         var message = e.TryGetWebMessageAsString();
-        if (!string.IsNullOrWhiteSpace(message))
+        if (!string.IsNullOrWhiteSpace(message) && IsTenantOrigin(e.Source))
         {
             _sipBridge.HandleWebMessage(message);
         }
@@ -123,13 +123,20 @@ public partial class AgentWindow : Window, ITrayClosable
 
     private void Core_PermissionRequested(object? sender, CoreWebView2PermissionRequestedEventArgs e)
     {
-        if (e.PermissionKind is CoreWebView2PermissionKind.Microphone
+        if (IsTenantOrigin(e.Uri) && e.PermissionKind is CoreWebView2PermissionKind.Microphone
             or CoreWebView2PermissionKind.Camera
             or CoreWebView2PermissionKind.Notifications)
         {
             e.State = CoreWebView2PermissionState.Allow;
         }
     }
+
+    /// <summary>
+    /// Only pages of the chosen tenant's own origin may drive the softphone or get device access.
+    /// </summary>
+    private bool IsTenantOrigin(string uri) =>
+        Uri.TryCreate(uri, UriKind.Absolute, out var parsed)
+        && string.Equals(parsed.GetLeftPart(UriPartial.Authority), new Uri(_tenant.BaseUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase);
 
     private void ReloadButton_Click(object sender, RoutedEventArgs e)
     {
