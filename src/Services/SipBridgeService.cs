@@ -240,12 +240,17 @@ public sealed class SipBridgeService : IDisposable
         try
         {
             // Registration runs on a worker thread so a slow or blocking Connect does not freeze
-            // the UI; its errors are posted back via the dispatcher.
+            // the UI; its errors are posted back via the dispatcher. The task connects the manager
+            // made here, and not at all once a later message has replaced or cleared it.
+            var sipManager = _sipManager;
             _ = Task.Run(() =>
             {
                 try
                 {
-                    _sipManager.Connect();
+                    if (ReferenceEquals(sipManager, _sipManager))
+                    {
+                        sipManager.Connect();
+                    }
                 }
                 catch (Exception ex)
                 {
