@@ -44,16 +44,13 @@ public static class SipConfigParser
         }
 
         // A missing proxy falls back to the domain.
-        var domainRaw = NormalizeSipHost(config.Domain);
-        var proxyRaw = string.IsNullOrWhiteSpace(config.Proxy) ? domainRaw : NormalizeSipHost(config.Proxy);
-
-        var domain = domainRaw;
-        var proxy = proxyRaw;
+        var domain = NormalizeSipHost(config.Domain);
+        var proxy = string.IsNullOrWhiteSpace(config.Proxy) ? domain : NormalizeSipHost(config.Proxy);
 
         // Soporte opcional para valores tipo usuario@host en Dominio SIP.
-        if (domainRaw.Contains('@', StringComparison.Ordinal))
+        if (domain.Contains('@', StringComparison.Ordinal))
         {
-            var parts = domainRaw.Split('@', 2, StringSplitOptions.TrimEntries);
+            var parts = domain.Split('@', 2, StringSplitOptions.TrimEntries);
             domain = parts[0];
             proxy = string.IsNullOrWhiteSpace(config.Proxy)
                 ? (string.IsNullOrWhiteSpace(parts[1]) ? domain : NormalizeSipHost(parts[1]))
