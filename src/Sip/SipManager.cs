@@ -581,7 +581,7 @@ namespace SoltaDor.Sip
 
                 var localIp = GetContactIPAddress(GetLocalSipEndPoint().Address);
                 _localRtpPort = RtpAudioSession.FindAvailablePort(_localRtpPort);
-                var sdpOffer = BuildSdpAnswer(localIp, _localRtpPort);
+                var sdpOffer = BuildLocalSdp(localIp, _localRtpPort);
                 inviteRequest.Body = sdpOffer;
                 inviteRequest.Header.ContentType = "application/sdp";
                 inviteRequest.Header.ContentLength = Encoding.UTF8.GetByteCount(sdpOffer);
@@ -838,7 +838,7 @@ namespace SoltaDor.Sip
 
                     var localIp = GetContactIPAddress(GetLocalSipEndPoint().Address);
                     _localRtpPort = RtpAudioSession.FindAvailablePort(_localRtpPort);
-                    var sdpAnswer = BuildSdpAnswer(localIp, _localRtpPort);
+                    var sdpAnswer = BuildLocalSdp(localIp, _localRtpPort);
 
                     var response = SIPResponse.GetResponse(invite, SIPResponseStatusCodesEnum.Ok, null);
                     if (!string.IsNullOrEmpty(_incomingToTag) && response.Header.To != null)
@@ -1312,7 +1312,7 @@ namespace SoltaDor.Sip
             Console.WriteLine("[HandleIncomingCancel] CANCEL procesado");
         }
 
-        private string BuildSdpAnswer(string localIp, int rtpPort)
+        private string BuildLocalSdp(string localIp, int rtpPort)
         {
             var codecs = new[] { (Name: "PCMU", PayloadType: 0), (Name: "PCMA", PayloadType: 8) }
                 .Where(c => _enabledCodecs.Contains(c.Name, StringComparer.OrdinalIgnoreCase)).ToList();
