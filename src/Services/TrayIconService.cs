@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Forms;
 using WpfApplication = System.Windows.Application;
-using WpfMessageBox = System.Windows.MessageBox;
 using IoPath = System.IO.Path;
 
 namespace SoltaDor.Services;
